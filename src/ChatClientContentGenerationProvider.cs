@@ -10,6 +10,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.Extensions.AI;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using RenleTra.Optimizely.ContentSeeder.Providers.Ai;
@@ -22,9 +23,9 @@ namespace RenleTra.Optimizely.ContentSeeder.AI;
 /// <see cref="AiContentGenerationProvider"/> to validate and apply.
 /// </summary>
 public sealed class ChatClientContentGenerationProvider(
-    IChatClient client,
+    [FromKeyedServices(ChatClientContentGenerationProvider.ClientKey)] IChatClient client,
     IOptions<ChatClientProviderOptions> options,
-    ILogger<ChatClientContentGenerationProvider> logger) : AiContentGenerationProvider
+    ILogger<ChatClientContentGenerationProvider> logger) : AiContentGenerationProvider(logger)
 {
     /// <summary>The key to register the seeder's own IChatClient under in the service collection.</summary>
     public const string ClientKey = "RenleTra.Optimizely.ContentSeeder.AI";
@@ -42,7 +43,7 @@ public sealed class ChatClientContentGenerationProvider(
     /// Built once at construction from the transcript options; when Create gives null,
     /// GenerateJsonAsync skips the transcript step entirely.
     /// </summary>
-    private readonly ChatTranscriptWriter? _transcript = ChatTranscriptWriter.Create(options.Value.Transcripts);
+    private readonly ChatTranscriptWriter? _transcript = ChatTranscriptWriter.Create(options.Value.Transcripts, logger);
 
     /// <summary>
     /// The model provider's name, for example "OpenAI" or "Azure OpenAI". A configured
@@ -197,7 +198,7 @@ public sealed class ChatClientContentGenerationProvider(
                     SystemPrompt: request.SystemPrompt,
                     UserPrompt: request.UserPrompt,
                     JsonSchema: request.JsonSchema,
-                    Reply: response?.Text,
+                    Response: response?.Text,
                     Error: failure is null ? null : $"{failure.GetType().Name}: {failure.Message}")).ConfigureAwait(false);
             }
         }

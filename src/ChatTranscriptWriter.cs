@@ -49,6 +49,12 @@ internal sealed class ChatTranscriptWriter
         _logger = logger;
     }
 
+    /// <summary>
+    /// A writer for the given settings, or null when transcripts are not enabled.
+    /// </summary>
+    public static ChatTranscriptWriter? Create(ChatTranscriptOptions options, ILogger logger)
+        => options.Enabled ? new ChatTranscriptWriter(options, logger) : null;
+
     public async Task WriteAsync(ChatTranscriptEntry entry)
     {
         try
