@@ -44,7 +44,7 @@ public static class ServiceCollectionExtensions
         // TryAdd means that if this method is called twice, the first factory stays registered.
         // The key keeps this client apart from any unkeyed IChatClient, which the second overload
         // resolves.
-        services.TryAddKeyedSingleton<IChatClient>("RenleTra.Optimizely.ContentSeeder.AI",
+        services.TryAddKeyedSingleton<IChatClient>(ChatClientContentGenerationProvider.ClientKey,
             (sp, _) => clientFactory(sp));
         // Removing before adding leaves exactly one provider registration, whatever was registered
         // earlier.
