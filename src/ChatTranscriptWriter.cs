@@ -100,7 +100,7 @@ internal sealed class ChatTranscriptWriter
                 {
                     // Overwritten rather than appended, so the directory keeps a single current
                     // copy of the guide.
-                    await File.WriteAllTextAsync(Path.Combine(directory, "README.txt"), ChatTranscriptGuide.Readme, Utf8).ConfigureAwait(false);
+                    await File.WriteAllTextAsync(Path.Combine(directory, ChatTranscriptGuide.ReadmeFileName), ChatTranscriptGuide.Readme, Utf8).ConfigureAwait(false);
                 }
             }
             finally
