@@ -6,10 +6,10 @@ namespace RenleTra.Optimizely.ContentSeeder.AI;
 [Flags]
 public enum ChatTranscriptFormat
 {
-    /// <summary>&lt;c&gt;content-seeder-chats-yyyy-MM-dd.jsonl&lt;/c&gt; - one record per line, written as it happens.</summary>
+    /// <summary><c>content-seeder-chats-yyyy-MM-dd.jsonl</c> - one record per line, written as it happens.</summary>
     Json = 1,
 
-    /// <summary>&lt;c&gt;content-seeder-chats-yyyy-MM-dd.txt&lt;/c&gt; - headed sections, meant for reading.</summary>
+    /// <summary><c>content-seeder-chats-yyyy-MM-dd.txt</c> - headed sections, meant for reading.</summary>
     Text = 2,
 
     /// <summary>Both files side by side.</summary>
